@@ -656,6 +656,21 @@ namespace CursorCat
             // point.
             return IntPtr.Size == 8 ? GetWindowLong64(window, index) : new IntPtr(GetWindowLong32(window, index));
         }
+        [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
+        private static extern int SetWindowLong32(IntPtr window, int index, int value);
+        [DllImport("user32.dll", EntryPoint = "SetWindowLongPtr")]
+        private static extern IntPtr SetWindowLong64(IntPtr window, int index, IntPtr value);
+        internal static IntPtr SetWindowLong(IntPtr window, int index, IntPtr value)
+        {
+            // As with GetWindowLong, IntPtr.Size selects the entry point.
+            return IntPtr.Size == 8 ? SetWindowLong64(window, index, value) : new IntPtr(SetWindowLong32(window, index, value.ToInt32()));
+        }
+        [DllImport("user32.dll", SetLastError = true)]
+        internal static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
+        [DllImport("user32.dll")]
+        internal static extern bool UnregisterHotKey(IntPtr window, int id);
+        [DllImport("user32.dll")]
+        internal static extern bool SetProcessDPIAware();
         /// <summary>
         /// The field layout matches the Win32 POINT struct that GetCursorPos fills.
         /// </summary>
