@@ -51,7 +51,7 @@ click() { # a window's name; clicks a few pixels inside it
 first_run() {
     # A new data folder: the first run writes its settings and opens the settings window; a click
     # on the black coat is saved at once; the window's exit link ends the program with 0.
-    local data="$results/first-run/CursorCat" code
+    local data="$results/first-run/CursorCat"
     XDG_DATA_HOME="$results/first-run" timeout 60 mono out/CursorCat.exe > /dev/null &
     local program=$!
     for attempt in $(seq 100); do [ -n "$(window_at "검은 고양이")" ] && break; sleep 0.1; done
@@ -61,8 +61,6 @@ first_run() {
         && grep -q "sliderSeen=true" "$data/settings.ini" && cat "$data/settings.ini" || { kill $program; return 1; }
     click "고양이 종료하기"
     wait $program
-    code=$?
-    [ $code -eq 0 ]
 }
 
 check "self-test" self_test
