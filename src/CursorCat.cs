@@ -381,9 +381,10 @@ namespace CursorCat
                     if (!created)
                     {
                         // A second normal launch signals the running copy's Open event and exits
-                        // without starting another cat.
+                        // without starting another cat. A second smoke run ran no check, so it
+                        // exits with 1.
                         if (!smokeMode) SignalExistingInstance();
-                        return 0;
+                        return smokeMode ? 1 : 0;
                     }
 
                     Application.EnableVisualStyles();

@@ -144,7 +144,7 @@ namespace CursorCat {
         code = 1;
       }
       report.Add(code == 0 ? "PASS all application self-tests" : "FAIL application self-tests");
-      // The report is appended, so earlier runs stay in the file.
+      // The report is appended, so the motion results that MotionTests wrote above stay in the file.
       File.AppendAllLines(reportPath, report.ToArray());
       return code;
     }
