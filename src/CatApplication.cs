@@ -445,9 +445,9 @@ namespace CursorCat
 
             // The sprite is never larger than the work area's smaller side minus 4, and never
             // below 1. For example, a 64 px cat in a 50 px tall area draws at 46 px.
-            int displayCursorSize = Math.Max(1, Math.Min(PetPixelSize,
+            int displaySize = Math.Max(1, Math.Min(PetPixelSize,
                 Math.Min(area.Width, area.Height) - 4));
-            int canvasSize = CatAssets.CanvasSize(displayCursorSize);
+            int canvasSize = CatAssets.CanvasSize(displaySize);
             // Movement freezes while paused, hidden or while the tray menu is open.
             motion.Step(cursor.X, cursor.Y, area, canvasSize, dt, Prefs.Speed, paused || hidden || menu.Visible);
 
@@ -480,7 +480,7 @@ namespace CursorCat
                     : Prefs.Coat == "siamese" ? 3 : 4;
                 sawWalkSteps[coatIndex, step] = true;
             }
-            Bitmap frame = assets.Frame(Prefs.Coat, moving, motion.FacingLeft, displayCursorSize, step);
+            Bitmap frame = assets.Frame(Prefs.Coat, moving, motion.FacingLeft, displaySize, step);
             // Frames are compared by reference, so an unchanged cached bitmap is not uploaded
             // again. Setting lastFrame to null elsewhere forces the next tick to upload.
             if (!object.ReferenceEquals(frame, lastFrame))
@@ -644,7 +644,7 @@ namespace CursorCat
         [DllImport("user32.dll")]
         internal static extern bool DestroyIcon(IntPtr icon);
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int w, int height, uint flags);
+        internal static extern bool SetWindowPos(IntPtr window, IntPtr insertAfter, int x, int y, int width, int height, uint flags);
         [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
         private static extern int GetWindowLong32(IntPtr window, int index);
         [DllImport("user32.dll", EntryPoint = "GetWindowLongPtr")]

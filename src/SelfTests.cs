@@ -52,8 +52,8 @@ namespace CursorCat {
           string[] coats = new string[] { "orange", "black", "white", "siamese", "tabby" };
           for (int i=0;i<coats.Length;i++) {
             string coat = coats[i];
-            foreach (bool reverse in new bool[] { false, true }) foreach (bool first in new bool[] { false, true }) {
-              Bitmap image = assets.Frame(coat, reverse, first, 128, 2);
+            foreach (bool walking in new bool[] { false, true }) foreach (bool facingLeft in new bool[] { false, true }) {
+              Bitmap image = assets.Frame(coat, walking, facingLeft, 128, 2);
               int opaque = 0;
               int transparent = 0;
               for (int y = 0; y < image.Height; y++) for (int x = 0; x < image.Width; x++) {
@@ -74,8 +74,8 @@ namespace CursorCat {
             // Walk and idle must share one source scale so the cat does not change size when it
             // switches pose.
             if (Math.Abs(walk - idle) > 0.00001) throw new Exception("Pose scale mismatch: " + coat);
-            foreach (int cursor in new int[] { 13, 19, 26, 38 }) foreach (bool reverse in new bool[] { false, true }) foreach (bool first in new bool[] { false, true }) {
-              Bitmap image = assets.Frame(coat, reverse, first, cursor, 0);
+            foreach (int cursor in new int[] { 13, 19, 26, 38 }) foreach (bool walking in new bool[] { false, true }) foreach (bool facingLeft in new bool[] { false, true }) {
+              Bitmap image = assets.Frame(coat, walking, facingLeft, cursor, 0);
               Rectangle bounds = AlphaBounds(image, 100);
               // Example for a 26px cursor: the visible extent may be at most 27px and the width at
               // least 13px.
