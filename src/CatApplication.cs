@@ -535,28 +535,26 @@ namespace CursorCat
                     if (!Native.SetWindowPos(pet.Handle, new IntPtr(-2), 0, 0, 0, 0,
                         0x0001 | 0x0002 | 0x0010))
                         throw new Exception("Could not simulate lost topmost status");
-                    // Index -20 reads the extended style. Bit 8 is WS_EX_TOPMOST, so it must be
-                    // clear right after the demotion, or the recovery check in phase 9 would prove
-                    // nothing.
-                    IntPtr demoted = Native.GetWindowLong(pet.Handle, -20);
+                    // Bit 8 of the extended style is WS_EX_TOPMOST, so it must be clear right after
+                    // the demotion, or the recovery check in phase 9 would prove nothing.
+                    IntPtr demoted = Native.GetWindowLong(pet.Handle, SpriteWindow.GWL_EXSTYLE);
                     if ((demoted.ToInt64() & 8) != 0)
                         throw new Exception("Topmost regression setup did not demote the sprite");
                 }
                 // Phase 9 starts 1.1 s after phase 8. That leaves room for a once-per-second
                 // topmost refresh to have run after the demotion; the cat is unhidden since phase
                 // 7, so the refresh is not skipped.
-                if (phase == 9) { IntPtr after = Native.GetWindowLong(pet.Handle, -20); recoveredOrder = (after.ToInt64() & 8) != 0; }
+                if (phase == 9) { IntPtr after = Native.GetWindowLong(pet.Handle, SpriteWindow.GWL_EXSTYLE); recoveredOrder = (after.ToInt64() & 8) != 0; }
                 smokeLog.Add("Phase " + phase + ": " + Prefs.Coat + ", scale=" + (Prefs.SizeTenths / 10.0) + ", visible size=" + PetPixelSize);
             }
             // The final checks run at 10.4 s, partway through phase 9, so every phase action has
             // already happened.
             if (elapsed < 10.4) return;
 
-            IntPtr style = Native.GetWindowLong(pet.Handle, -20);
+            IntPtr style = Native.GetWindowLong(pet.Handle, SpriteWindow.GWL_EXSTYLE);
             long styleBits = style.ToInt64();
-            // These are WS_EX_LAYERED, WS_EX_TRANSPARENT and WS_EX_NOACTIVATE. All three must be
-            // present for a pass.
-            bool layered = (styleBits & 0x00080000) != 0 && (styleBits & 0x00000020) != 0 && (styleBits & 0x08000000) != 0;
+            // All three must be present for a pass.
+            bool layered = (styleBits & SpriteWindow.WS_EX_LAYERED) != 0 && (styleBits & SpriteWindow.WS_EX_TRANSPARENT) != 0 && (styleBits & SpriteWindow.WS_EX_NOACTIVATE) != 0;
             // Preferences are reloaded from disk to prove the saved file matches the in-memory
             // values.
             Preferences saved = Preferences.Load(dataDirectory);

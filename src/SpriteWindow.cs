@@ -10,10 +10,10 @@ namespace CursorCat
     /// </summary>
     internal sealed class SpriteWindow : Form
     {
-        private const int GWL_EXSTYLE = -20;
-        private const int WS_EX_TRANSPARENT = 0x00000020;
-        private const int WS_EX_LAYERED = 0x00080000;
-        private const int WS_EX_NOACTIVATE = 0x08000000;
+        internal const int GWL_EXSTYLE = -20;
+        internal const int WS_EX_TRANSPARENT = 0x00000020;
+        internal const int WS_EX_LAYERED = 0x00080000;
+        internal const int WS_EX_NOACTIVATE = 0x08000000;
         private const int WM_HOTKEY = 0x0312;
         private const uint MOD_ALT = 0x0001;
         private const uint MOD_CONTROL = 0x0002;
