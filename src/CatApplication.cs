@@ -32,7 +32,7 @@ namespace CursorCat
         private double nextOrderRefresh;
         private bool recoveredOrder;
         private int ticks, uploadCount;
-        private bool exiting, hidden, paused, wasMoving, sawMoving, sawIdle, sawResize;
+        private bool exiting, hidden, paused, sawMoving, sawIdle, sawResize;
         private int smokePhase = -1;
         private readonly List<string> smokeLog = new List<string>();
         private readonly bool[,] sawWalkSteps = new bool[5, 2];
@@ -433,7 +433,7 @@ namespace CursorCat
             if (smoke) AdvanceSmoke(now, area, ref cursor);
             // AdvanceSmoke calls Exit after the final phase, so the rest of this tick must not
             // run.
-            if (exiting) return; // final automated phase completed
+            if (exiting) return;
 
             // While paused or hidden, the cat is clamped to the monitor under its own centre, not
             // the one under the pointer.
@@ -493,7 +493,6 @@ namespace CursorCat
             {
                 pet.MoveTo((int)Math.Round(motion.X), (int)Math.Round(motion.Y));
             }
-            if (moving != wasMoving) wasMoving = moving;
         }
 
         private void AdvanceSmoke(double elapsed, Rectangle area, ref Native.Point cursor)
@@ -551,10 +550,9 @@ namespace CursorCat
             // already happened.
             if (elapsed < 10.4) return;
 
-            IntPtr style = Native.GetWindowLong(pet.Handle, SpriteWindow.GWL_EXSTYLE);
-            long styleBits = style.ToInt64();
+            long style = Native.GetWindowLong(pet.Handle, SpriteWindow.GWL_EXSTYLE).ToInt64();
             // All three must be present for a pass.
-            bool layered = (styleBits & SpriteWindow.WS_EX_LAYERED) != 0 && (styleBits & SpriteWindow.WS_EX_TRANSPARENT) != 0 && (styleBits & SpriteWindow.WS_EX_NOACTIVATE) != 0;
+            bool layered = (style & SpriteWindow.WS_EX_LAYERED) != 0 && (style & SpriteWindow.WS_EX_TRANSPARENT) != 0 && (style & SpriteWindow.WS_EX_NOACTIVATE) != 0;
             // Preferences are reloaded from disk to prove the saved file matches the in-memory
             // values.
             Preferences saved = Preferences.Load(dataDirectory);

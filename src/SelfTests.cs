@@ -117,7 +117,7 @@ namespace CursorCat {
         expected.Animate = false; expected.Welcomed = true; expected.SliderSeen = true;
         expected.Save(configDir);
         // A second save writes over an existing file rather than creating a new one.
-        expected.Save(configDir); // overwrite check
+        expected.Save(configDir);
         Preferences loaded = Preferences.Load(configDir);
         if (loaded.Coat != "black" || loaded.Language != "ja" || loaded.SizeTenths != 35 || loaded.Speed != 320 || loaded.OpacityPercent != 45 || loaded.Animate || !loaded.Welcomed || !loaded.SliderSeen) throw new Exception("Settings round trip failed");
         foreach (string language in L.Codes) {
